@@ -13,7 +13,6 @@ using DotNetty.Transport.Channels;
 using Multilanguage;
 using Newtonsoft.Json.Linq;
 using wclWiFiFramework;
-using Communication.EventContext;
 using NLog;
 
 namespace Communication.Common

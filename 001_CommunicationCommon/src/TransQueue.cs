@@ -39,9 +39,9 @@ namespace Communication.Common
         public int Count { get { return dicNameTrans.Count; } }
 
         /// <summary>
-        /// Defaults to counting Send transfers.
+        /// Defaults to counting PcSend transfers.
         /// </summary>
-        public int TransDirCount(EmTransDir etd = EmTransDir.Send)
+        public int TransDirCount(EmTransDir etd = EmTransDir.PcSend)
         {
             int num = 0;
             if (dicNameTrans == null)
@@ -137,7 +137,7 @@ namespace Communication.Common
 
         internal TransferInfo GetWillPostData()
         {
-            return dicNameTrans.Values.FirstOrDefault(t => (t.TranState == EmTransState.InIt || t.TranState == EmTransState.Transmitting) && t.TransDir == EmTransDir.Send);
+            return dicNameTrans.Values.FirstOrDefault(t => (t.TranState == EmTransState.InIt || t.TranState == EmTransState.Transmitting) && t.TransDir == EmTransDir.PcSend);
         }
 
         internal int TransingNum
@@ -172,7 +172,7 @@ namespace Communication.Common
                 {
                     if (trinfo.TranState == EmTransState.InIt) //0 表示未传输
                     {
-                        if (trinfo.TransDir == EmTransDir.Send)
+                        if (trinfo.TransDir == EmTransDir.PcSend)
                         {
                             _logger.Info(string.Format("找到下一个要传输的 {0}", trinfo));
                             return trinfo;
@@ -252,7 +252,7 @@ namespace Communication.Common
                     continue;
                 }
 
-                if (trans.TranState == EmTransState.Finish && trans.TransDir != EmTransDir.Send && trans.TransAction != default(EmTransferAction))
+                if (trans.TranState == EmTransState.Finish && trans.TransDir != EmTransDir.PcSend && trans.TransAction != default(EmTransAction))
                 {
                     if (item.PackageMd5 == trans.PackageMd5)
                     {
