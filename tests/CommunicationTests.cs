@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using Communication;
+using Communication.BlueTooth;
 using Communication.Common;
 using Communication.Model;
 using Communication.Util;
@@ -204,6 +205,61 @@ namespace Tests
         }
 
         [Fact]
+        public void PhoneMessagesOnTheCommandChannelBecomeSettingAndGameModeEvents()
+        {
+            using (var phone = new Peer())
+            {
+                EmUserUIState state;
+                ConnectCommandChannel(phone, out state);
+                var settings = new TaskCompletionSource<Dictionary<string, string>>();
+                var gameMode = new TaskCompletionSource<bool>();
+                Action<Dictionary<string, string>> onSettings = d => settings.TrySetResult(d);
+                Action<bool> onGameMode = m => gameMode.TrySetResult(m);
+                CommunicationLayer.Instance.OnSettingConfigChanged += onSettings;
+                CommunicationLayer.Instance.OnGameModeChanged += onGameMode;
+                try
+                {
+                    phone.Write(new JObject { ["type"] = (int)EmPackageType.Setting_Config, ["navbar"] = "1" });
+                    phone.Write(new JObject { ["type"] = (int)EmPackageType.Game_Mode, ["mode"] = true });
+                    Assert.True(settings.Task.Wait(10000) && gameMode.Task.Wait(10000));
+                    Assert.Equal("1", settings.Task.Result["navbar"]);
+                    Assert.False(settings.Task.Result.ContainsKey("type"));
+                    Assert.True(gameMode.Task.Result);
+                }
+                finally
+                {
+                    CommunicationLayer.Instance.OnSettingConfigChanged -= onSettings;
+                    CommunicationLayer.Instance.OnGameModeChanged -= onGameMode;
+                }
+            }
+        }
+
+        [Fact]
+        public void DiscoveryAddsPhonesInRangeAndDropsThemWhenGone()
+        {
+            string devices = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BlueToothDevices.txt");
+            var changes = new List<Tuple<string, bool>>();
+            Action<ShareEndUser, bool> onChange = (u, add) => changes.Add(Tuple.Create(u.UserName, add));
+            CommunicationLayer.Instance.OnDeviceListChanged += onChange;
+            CommunicationLayer.Instance.OpenBlueTooth(true);
+            try
+            {
+                File.WriteAllText(devices, "0000000000A1|near|127.0.0.1:1\n");
+                BlueToothDevice.GetInstance().Discover();
+                BlueToothDevice.GetInstance().Discover();
+                Assert.Contains(CommunicationLayer.Instance.GetDeviceList(), u => u.UserName == "near" && u.ReadIPAddr == 0xA1);
+                File.WriteAllText(devices, "");
+                BlueToothDevice.GetInstance().Discover();
+                Assert.DoesNotContain(CommunicationLayer.Instance.GetDeviceList(), u => u.UserName == "near");
+                Assert.Equal(new[] { Tuple.Create("near", true), Tuple.Create("near", false) }, changes);
+            }
+            finally
+            {
+                CommunicationLayer.Instance.OnDeviceListChanged -= onChange;
+            }
+        }
+
+        [Fact]
         public void HelloReachesThePhoneOverTheBluetoothLink()
         {
             using (var phone = new Peer())
@@ -219,6 +275,52 @@ namespace Tests
                 Assert.Equal(EmConnState.Wifi_PreConnect, user.ConntionState);
                 CommunicationLayer.Instance.DisConnect(user);
             }
+        }
+
+        [Fact]
+        public void LostBluetoothLinkFailsAConnectAndMeansTooFarWhenProjecting()
+        {
+            foreach (var projecting in new[] { false, true })
+            {
+                using (var phone = new Peer())
+                {
+                    File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BlueToothDevices.txt"), $"0000000000B2|far|127.0.0.1:{phone.Port}\n");
+                    CommunicationLayer.Instance.OpenBlueTooth(true);
+                    var user = new ShareEndUser { UserName = "far", ReadIPAddr = 0xB2 };
+                    var failed = new TaskCompletionSource<EmUserUIState>();
+                    var tooFar = new TaskCompletionSource<bool>();
+                    Action<string, ShareEndUser, EmUserUIState> onState = (s, u, st) => { if (u == user) failed.TrySetResult(st); };
+                    Action<ShareEndUser> onFar = u => { if (u == user) tooFar.TrySetResult(true); };
+                    CommunicationLayer.Instance.OnDeviceConnectStatusChanged += onState;
+                    CommunicationLayer.Instance.OnLongDistanced += onFar;
+                    CommunicationLayer.Instance.Connect(user, false);
+                    phone.Read();
+                    if (projecting)
+                    {
+                        user.ConntionState = EmConnState.Wifi_Connected;
+                    }
+                    phone.Dispose();
+                    if (projecting)
+                    {
+                        Assert.True(tooFar.Task.Wait(10000));
+                        Assert.Equal(EmConnState.Wifi_Connedted_With_BlueErr, user.ConntionState);
+                    }
+                    else
+                    {
+                        Assert.True(failed.Task.Wait(10000));
+                        Assert.Equal(EmUserUIState.LinkFailed, failed.Task.Result);
+                    }
+                    CommunicationLayer.Instance.OnDeviceConnectStatusChanged -= onState;
+                    CommunicationLayer.Instance.OnLongDistanced -= onFar;
+                }
+            }
+        }
+
+        [Fact]
+        public void OnlyAWritableFolderCountsAsAccessed()
+        {
+            Assert.True(EvritraBusiness.IsDirectoryAccessed(Path.GetTempPath()));
+            Assert.False(EvritraBusiness.IsDirectoryAccessed(Files.Path("no-such-folder")));
         }
     }
 

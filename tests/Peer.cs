@@ -49,6 +49,13 @@ namespace Tests
             return JObject.Parse(Encoding.UTF8.GetString(ReadFrame()));
         }
 
+        public void Write(JObject message)
+        {
+            var body = Encoding.UTF8.GetBytes(message.ToString());
+            Accept().Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(body.Length)), 0, 4);
+            stream.Write(body, 0, body.Length);
+        }
+
         public void Dispose()
         {
             stream?.Dispose();

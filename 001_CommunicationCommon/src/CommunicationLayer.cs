@@ -23,6 +23,7 @@ namespace Communication
         private static NLog.Logger _logger = LogManager.GetCurrentClassLogger();
         private const int HelloTimeoutMilliseconds = 30000;
         private Timer radioTimer;
+        private SynchronizationContext uiContext;
         private string adbSerial;
 
         public static CommunicationLayer Instance { get; } = new CommunicationLayer();
@@ -45,12 +46,33 @@ namespace Communication
         public event Action OnUsbConnected;
 
         /// <summary>
+        /// Runs the action on the thread that called Initilize (the UI thread, whose handlers touch
+        /// the window), waiting for it or not; before Initilize, at once.
+        /// </summary>
+        internal void OnUiThread(Action action, bool wait = false)
+        {
+            if (uiContext == null)
+            {
+                action();
+            }
+            else if (wait)
+            {
+                uiContext.Send(s => action(), null);
+            }
+            else
+            {
+                uiContext.Post(s => action(), null);
+            }
+        }
+
+        /// <summary>
         /// Opens both radios and the file server; the radios are then watched every 5 s, from 1 s on,
         /// so the program subscribes to the events before the first report.
         /// </summary>
         public void Initilize(int mode)
         {
             _logger.Info($"Initilize mode {mode}");
+            uiContext = SynchronizationContext.Current;
             WifiWraper.GetInstance().StartWifiServer();
             WifiWraper.GetInstance().StartFileServer();
             OpenBlueTooth(true);
@@ -64,7 +86,8 @@ namespace Communication
                 if (WifiWraper.GetInstance().IsWifiServerActive && (DeviceState & EmDeviceState.Wifi) == 0)
                 {
                     DeviceState |= EmDeviceState.Wifi;
-                    OnWifiDeviceOpend?.Invoke(DeviceState);
+                    var state = DeviceState;
+                    OnUiThread(() => OnWifiDeviceOpend?.Invoke(state));
                 }
                 if (BlueToothDevice.GetInstance().IsOpen)
                 {
@@ -80,7 +103,8 @@ namespace Communication
         public void FireConnectStatusChanged(ShareEndUser user, EmUserUIState state)
         {
             _logger.Info($"({SessionId}) {user} {state}");
-            OnDeviceConnectStatusChanged?.Invoke(SessionId, user, state);
+            string session = SessionId;
+            OnUiThread(() => OnDeviceConnectStatusChanged?.Invoke(session, user, state));
         }
 
         internal void FireDeviceListChanged(ShareEndUser user, bool add)
@@ -90,12 +114,12 @@ namespace Communication
 
         internal void FireTransferStatusChanged(TransferInfo trans)
         {
-            OnFileTransferStatusChanged?.Invoke(trans);
+            OnUiThread(() => OnFileTransferStatusChanged?.Invoke(trans));
         }
 
         internal void FireLongDistanced(ShareEndUser user)
         {
-            OnLongDistanced?.Invoke(user);
+            OnUiThread(() => OnLongDistanced?.Invoke(user));
         }
 
         /// <summary>A message from the phone, on the command channel or the Bluetooth link.</summary>
@@ -105,18 +129,20 @@ namespace Communication
             var type = (EmPackageType)job["type"].Value<int>();
             if (type == EmPackageType.Setting_Config)
             {
-                OnSettingConfigChanged?.Invoke(job.Properties().Where(p => p.Name != "type").ToDictionary(p => p.Name, p => p.Value.ToString()));
+                var settings = job.Properties().Where(p => p.Name != "type").ToDictionary(p => p.Name, p => p.Value.ToString());
+                OnUiThread(() => OnSettingConfigChanged?.Invoke(settings));
             }
             else if (type == EmPackageType.Game_Mode)
             {
-                OnGameModeChanged?.Invoke(job["mode"].Value<bool>());
+                bool mode = job["mode"].Value<bool>();
+                OnUiThread(() => OnGameModeChanged?.Invoke(mode));
             }
             else
             {
                 var offer = TransManager.Instance.OnTransMessage(user, type, job);
                 if (offer != null)
                 {
-                    OnReceiveTransInfo?.Invoke(offer);
+                    OnUiThread(() => OnReceiveTransInfo?.Invoke(offer));
                 }
             }
         }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using System.Windows;
 using BlueToothStack;
 using Communication.Common;
 using Communication.Model;
@@ -16,7 +15,7 @@ namespace Communication.BlueTooth
     {
         private static NLog.Logger _logger = LogManager.GetCurrentClassLogger();
         private static readonly BlueToothDevice instance = new BlueToothDevice();
-        private readonly Dictionary<ulong, BtDeviceInfo> found = new Dictionary<ulong, BtDeviceInfo>();
+        private readonly Dictionary<ulong, ShareEndUser> found = new Dictionary<ulong, ShareEndUser>();
 
         public static BlueToothDevice GetInstance()
         {
@@ -46,19 +45,20 @@ namespace Communication.BlueTooth
             var now = BtRadio.Discover();
             foreach (var info in now.Where(d => !found.ContainsKey(d.Address)))
             {
-                found[info.Address] = info;
-                UpdateList(new ShareEndUser { ReadIPAddr = info.Address, UserName = info.Name }, true);
+                found[info.Address] = new ShareEndUser { ReadIPAddr = info.Address, UserName = info.Name };
+                UpdateList(found[info.Address], true);
             }
-            foreach (var user in DeviceList.Where(u => u.BlueClient == null && !now.Any(d => d.Address == u.ReadIPAddr)).ToList())
+            foreach (var user in found.Values.Where(u => u.BlueClient == null && !now.Any(d => d.Address == u.ReadIPAddr)).ToList())
             {
                 found.Remove(user.ReadIPAddr);
                 UpdateList(user, false);
             }
         }
 
+        /// <summary>The list changes, and the change is told, on the UI thread.</summary>
         private void UpdateList(ShareEndUser user, bool add)
         {
-            Application.Current.Dispatcher.Invoke(new Action(() =>
+            CommunicationLayer.Instance.OnUiThread(() =>
             {
                 if (add)
                 {
@@ -68,14 +68,14 @@ namespace Communication.BlueTooth
                 {
                     DeviceList.Remove(user);
                 }
-            }));
-            CommunicationLayer.Instance.FireDeviceListChanged(user, add);
+                CommunicationLayer.Instance.FireDeviceListChanged(user, add);
+            }, true);
         }
 
         internal void ClearList()
         {
             found.Clear();
-            Application.Current.Dispatcher.Invoke(new Action(() => DeviceList.Clear()));
+            CommunicationLayer.Instance.OnUiThread(() => DeviceList.Clear(), true);
         }
 
         internal void Connect(ShareEndUser user)

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Text;
 using Communication.Common;
@@ -11,7 +12,8 @@ namespace Communication.Tcp
 {
     /// <summary>
     /// One connection of the file server: a header frame {uuid, filename, filesize}, then that many
-    /// bytes in frames, then the next file's header; the files are saved under the transfer's SavePath.
+    /// bytes in frames, then the next file's header; the files are saved under the transfer's SavePath, and the
+    /// last one opened when the phone asked for SaveAndOpen.
     /// </summary>
     public class FileReceiveHandler : SimpleChannelInboundHandler<IByteBuffer>
     {
@@ -35,7 +37,8 @@ namespace Communication.Tcp
                 }
                 trans.TranState = EmTransState.Transmitting;
                 Directory.CreateDirectory(trans.SavePath);
-                file = File.Create(Path.Combine(trans.SavePath, Path.GetFileName(header["filename"].Value<string>())));
+                trans.SaveAsFileName = Path.Combine(trans.SavePath, Path.GetFileName(header["filename"].Value<string>()));
+                file = File.Create(trans.SaveAsFileName);
                 fileLeft = header["filesize"].Value<long>();
             }
             else
@@ -53,6 +56,10 @@ namespace Communication.Tcp
                 {
                     TransManager.Instance.Finish(trans);
                     ctx.CloseAsync();
+                    if (trans.TransAction == EmTransAction.SaveAndOpen)
+                    {
+                        Process.Start(trans.SaveAsFileName);
+                    }
                 }
             }
         }

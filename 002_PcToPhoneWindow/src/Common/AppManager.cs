@@ -1,6 +1,6 @@
 using Communication;
 using Communication.Common;
-using Communication.Logs;
+using Communication.Log;
 using Communication.Model;
 using Communication.Wifi;
 using Microsoft.Win32;
@@ -269,7 +269,7 @@ namespace PcToPhoneWindow.Common
             if (ishide)
             {
                 MainView.Visibility = Visibility.Hidden;
-                MainViewModel.HideOrShowSDLWin(hide: true);
+                MainViewModel.HideOrShowSDLWin(isHide: true);
                 IsFullScreenHidden = true;
             }
             else
@@ -279,7 +279,7 @@ namespace PcToPhoneWindow.Common
                 // it hidden.
                 if (layoutMode != EmLayoutMode.EdgeHide)
                 {
-                    MainViewModel.HideOrShowSDLWin(hide: false);
+                    MainViewModel.HideOrShowSDLWin(isHide: false);
                 }
                 IsFullScreenHidden = false;
             }
@@ -682,7 +682,7 @@ namespace PcToPhoneWindow.Common
             else //接收了，以拖拽或者Ctrl c v 结束的，就是视图已经存在时，如为收到其他文件，需要取消拥挤标志
             {
                 //使用linq语句筛选传输列表中是否有传输中和等待传输中的列表，如果没有展示第一行视图移除
-                IEnumerable<TransferInfo> itemList = MainViewModel.TransferInfoList.Where(s => s.TranState == EmTransState.WaitingForTrans || s.TranState == EmTransState.Transferring);
+                IEnumerable<TransferInfo> itemList = MainViewModel.TransferInfoList.Where(s => s.TranState == EmTransState.InIt || s.TranState == EmTransState.Transmitting);
                 if (itemList == null || itemList.Count() <= 0)
                 {
                     messageWindow.Close();
@@ -896,7 +896,7 @@ namespace PcToPhoneWindow.Common
                  new Action(() =>
                 {
                     //不允许等我响应时，自动断开
-                    MainViewModel.BreakLink(ret:true);
+                    MainViewModel.BreakLink(BlueToothBreak: true);
                 }));
                 _logger.Info($"receive  blue  state {state}, scr_do_action = 100, breaklink");
             }

@@ -400,7 +400,7 @@ namespace PcToPhoneWindow.View
             {
                 var spacingTime = 50;
 
-                if (AppManager.Instance.LayoutMode == LayoutMode.EasyMode)
+                if (AppManager.Instance.LayoutMode == EmLayoutMode.EasyMode)
                 {
                     spacingTime = 140;
                 }
@@ -419,7 +419,7 @@ namespace PcToPhoneWindow.View
 
                         WndHelper.SetParent_GWL(winInterop, aToWVM.PhoneHandle);
 
-                        if (AppManager.Instance.MainViewModel.ConnedLayout == LayoutMode.EasyMode)
+                        if (AppManager.Instance.MainViewModel.ConnedLayout == EmConnedLayout.EasyMode)
                         {
                             WindowsHelper.BringWindowToTop(aToWVM.PhoneHandle);
                         }

@@ -133,7 +133,7 @@ namespace PcToPhoneWindow.View
 
             if (e.PropertyName == "TranState")
             {
-                if (this._CurrentTransferInfo.TranState == EmTransState.Completed)
+                if (this._CurrentTransferInfo.TranState == EmTransState.Finish)
                 {
                     _logger.Info("_CurrentTransferInfo_PropertyChanged -->传输完成取消显示");
                     // Only a ShakeHand transfer closes the window on completion; other completed
@@ -149,7 +149,7 @@ namespace PcToPhoneWindow.View
 
                     BigDataMethod.reportEvent("AW3008", "result", "success");
                 }
-                else if (this._CurrentTransferInfo.TranState == EmTransState.Canceled)
+                else if (this._CurrentTransferInfo.TranState == EmTransState.Cancel)
                 {
                     Dispatcher.BeginInvoke(new Action(delegate {
                         tbx_message.Text = "文件传输已取消。";
@@ -202,12 +202,12 @@ namespace PcToPhoneWindow.View
             int countPhone = 0;
             int countPC = 0;
             // Direction labels are swapped on purpose: PhoneSend transfers go to the PC and PcSend
-            // transfers go to the phone. Only Request and InTrans states count as pending.
+            // transfers go to the phone. Only InIt and Transmitting states count as pending.
             countPC = AppManager.Instance.MainViewModel.TransferInfoList.Count(s =>
-            s.TransDir == EmTransDir.PhoneSend && (s.TranState == EmTransState.InTrans || s.TranState == EmTransState.Request)
+            s.TransDir == EmTransDir.PhoneSend && (s.TranState == EmTransState.Transmitting || s.TranState == EmTransState.InIt)
             ); 
             countPhone = AppManager.Instance.MainViewModel.TransferInfoList.Count(s => 
-            s.TransDir == EmTransDir.PcSend && (s.TranState == EmTransState.InTrans || s.TranState == EmTransState.Request)
+            s.TransDir == EmTransDir.PcSend && (s.TranState == EmTransState.Transmitting || s.TranState == EmTransState.InIt)
             ); 
 
             string message = "";

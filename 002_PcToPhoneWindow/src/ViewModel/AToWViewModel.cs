@@ -799,7 +799,7 @@ namespace PcToPhoneWindow.ViewModel
         internal int RefreshTransFileCount()
         {
             var count = AppManager.Instance.MainViewModel.TransferInfoList
-                 .Count(s => s.TranState == EmTransState.Ing || s.TranState == EmTransState.wait);
+                 .Count(s => s.TranState == EmTransState.Transmitting || s.TranState == EmTransState.InIt);
             return count;
         }
         private void MenuClick()
