@@ -74,16 +74,27 @@ namespace Communication.BlueTooth
         public static void WriteFrame(Stream stream, string json)
         {
             var body = Encoding.UTF8.GetBytes(json);
-            stream.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(body.Length)), 0, 4);
-            stream.Write(body, 0, body.Length);
+            WriteFrame(stream, body, body.Length);
+        }
+
+        public static void WriteFrame(Stream stream, byte[] body, int count)
+        {
+            stream.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(count)), 0, 4);
+            stream.Write(body, 0, count);
             stream.Flush();
         }
 
         /// <summary>Null once the stream has ended.</summary>
         public static string ReadFrame(Stream stream)
         {
+            var body = ReadFrameBytes(stream);
+            return body == null ? null : Encoding.UTF8.GetString(body);
+        }
+
+        public static byte[] ReadFrameBytes(Stream stream)
+        {
             var head = ReadExactly(stream, 4);
-            return head == null ? null : Encoding.UTF8.GetString(ReadExactly(stream, IPAddress.NetworkToHostOrder(BitConverter.ToInt32(head, 0))) ?? new byte[0]);
+            return head == null ? null : ReadExactly(stream, IPAddress.NetworkToHostOrder(BitConverter.ToInt32(head, 0)));
         }
 
         private static byte[] ReadExactly(Stream stream, int count)
