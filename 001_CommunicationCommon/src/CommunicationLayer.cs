@@ -211,7 +211,6 @@ namespace Communication
         public void DisConnect(ShareEndUser user)
         {
             user.BlueClient?.DisConnect();
-            user.BlueClient = null;
             WifiWraper.GetInstance().DisConnect(user);
         }
 

@@ -38,6 +38,10 @@ namespace Communication.BlueTooth
         public void DisConnect()
         {
             closing = true;
+            if (user.BlueClient == this)
+            {
+                user.BlueClient = null;
+            }
             link.Close();
         }
 
