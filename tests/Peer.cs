@@ -1,8 +1,8 @@
 using System;
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using Communication.BlueTooth;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -35,13 +35,7 @@ namespace Tests
 
         public byte[] ReadFrame()
         {
-            Accept();
-            var head = new BinaryReader(stream).ReadBytes(4);
-            if (head.Length < 4)
-            {
-                return null;
-            }
-            return new BinaryReader(stream).ReadBytes(IPAddress.NetworkToHostOrder(BitConverter.ToInt32(head, 0)));
+            return BlueToothClient.ReadFrameBytes(Accept());
         }
 
         public JObject Read()
@@ -51,9 +45,7 @@ namespace Tests
 
         public void Write(JObject message)
         {
-            var body = Encoding.UTF8.GetBytes(message.ToString());
-            Accept().Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(body.Length)), 0, 4);
-            stream.Write(body, 0, body.Length);
+            BlueToothClient.WriteFrame(Accept(), message.ToString());
         }
 
         public void Dispose()

@@ -68,7 +68,6 @@ namespace Communication.Common
         internal TransferInfo OnTransMessage(ShareEndUser user, EmPackageType type, JObject job)
         {
             string uuid = job["uuid"]?.Value<string>() ?? string.Empty;
-            var trans = Queue.Find(uuid);
             if (type == EmPackageType.Enum_File)
             {
                 long size = job["filesize"].Value<long>();
@@ -86,6 +85,7 @@ namespace Communication.Common
                 Register(offer);
                 return offer;
             }
+            var trans = Queue.Find(uuid);
             if (trans == null)
             {
                 _logger.Warn($"no transfer for {job}");

@@ -79,6 +79,11 @@ namespace Communication.Wifi
         /// </summary>
         public void UpdateResponseConfirm()
         {
+            DisConnectAll();
+        }
+
+        private void DisConnectAll()
+        {
             foreach (var user in commandChannels.Keys.ToList())
             {
                 DisConnect(user);
@@ -187,10 +192,7 @@ namespace Communication.Wifi
 
         internal void Close()
         {
-            foreach (var user in commandChannels.Keys.ToList())
-            {
-                DisConnect(user);
-            }
+            DisConnectAll();
             fileServer?.CloseAsync().Wait();
             fileServer = null;
             StopWifiServer();
