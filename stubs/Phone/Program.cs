@@ -1,11 +1,13 @@
 // Stand-in for the phone and its app (a device these machines lack). It listens for the PC's
-// Bluetooth link where BlueToothDevices.txt points, answers the hello as a phone that accepts, with
-// its address, command, file and video ports and codec; serves the command channel, confirming each
-// file the PC offers and keeping the file that then arrives on its file port in a folder; and, on a
-// line typed at it, offers a file to the PC or sends the navbar setting or game mode message. It shows
-// no video: the video port is only told.
+// Bluetooth link where BlueToothDevices.txt points and answers the hello as its last argument says: as a
+// phone that accepts (the default), with its address, command, file and video ports and codec, or that
+// refuses, cancels, is busy with another PC, or never answers. It serves the command channel, confirming
+// each file the PC offers and keeping the file that then arrives on its file port in a folder, and stops
+// a transfer that the PC cancels; on a line typed at it, it offers a file to the PC, cancels the transfer
+// under way, or sends the navbar setting or game mode message. It shows no video: the video port is only told.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -26,12 +28,24 @@ namespace PhoneStandIn
         private static IPAddress pcAddress;
         private static int pcFilePort;
         private static readonly ConcurrentDictionary<string, string> offers = new ConcurrentDictionary<string, string>();
+        private static readonly ConcurrentDictionary<string, bool> cancelled = new ConcurrentDictionary<string, bool>();
+        private static readonly Dictionary<string, EmBlueStateType> answers = new Dictionary<string, EmBlueStateType>
+        {
+            ["accept"] = EmBlueStateType.ACCEPTED,
+            ["refuse"] = EmBlueStateType.REJECTED,
+            ["cancel"] = EmBlueStateType.CANCELED,
+            ["busy"] = EmBlueStateType.INUSED,
+        };
+        private static string answer;
+        /// <summary>The uuid of the transfer under way, either way; a typed cancel tells the PC, which then closes its file channel.</summary>
+        private static string current;
 
         private static int Main(string[] args)
         {
-            if (args.Length != 6)
+            answer = args.Length == 7 ? args[6] : "accept";
+            if (args.Length < 6 || args.Length > 7 || (answer != "none" && !answers.ContainsKey(answer)))
             {
-                Console.WriteLine("usage: Phone <bluetooth host:port> <command port> <file port> <video port> <codec> <save folder>");
+                Console.WriteLine("usage: Phone <bluetooth host:port> <command port> <file port> <video port> <codec> <save folder> [accept|refuse|cancel|busy|none]");
                 return 1;
             }
             int colon = args[0].LastIndexOf(':');
@@ -44,7 +58,7 @@ namespace PhoneStandIn
             Serve(bluetooth.Port, BluetoothLink);
             Serve(commandPort, CommandChannel);
             Serve(filePort, FileChannel);
-            Console.WriteLine("ready; type: offer <file> open|desk, navbar 0|1, game on|off");
+            Console.WriteLine("ready; type: offer <file> open|desk, cancel, navbar 0|1, game on|off");
             string line;
             while ((line = Console.ReadLine()) != null)
             {
@@ -93,20 +107,24 @@ namespace PhoneStandIn
             {
                 Console.WriteLine("bluetooth: " + json);
                 var hello = JObject.Parse(json);
-                if ((int)hello["type"] == (int)EmPackageType.Send_Hello)
+                if ((int)hello["type"] == (int)EmPackageType.Send_Hello && answer != "none")
                 {
                     pcFilePort = (int)hello["fileport"];
-                    Send(link, new JObject
+                    var reply = new JObject { ["type"] = (int)EmPackageType.Send_Hello, ["status"] = (int)answers[answer] };
+                    if (answer == "busy")
                     {
-                        ["type"] = (int)EmPackageType.Send_Hello,
-                        ["status"] = (int)EmBlueStateType.ACCEPTED,
-                        ["ip"] = bluetooth.Address.ToString(),
-                        ["port"] = videoPort.ToString(),
-                        ["commandport"] = commandPort.ToString(),
-                        ["fileport"] = filePort,
-                        ["nettype"] = (int)EmWifiWay.LocalNetWork,
-                        ["codec"] = codec,
-                    });
+                        reply["name"] = "another PC";
+                    }
+                    else if (answer == "accept")
+                    {
+                        reply["ip"] = bluetooth.Address.ToString();
+                        reply["port"] = videoPort.ToString();
+                        reply["commandport"] = commandPort.ToString();
+                        reply["fileport"] = filePort;
+                        reply["nettype"] = (int)EmWifiWay.LocalNetWork;
+                        reply["codec"] = codec;
+                    }
+                    Send(link, reply);
                 }
             }
         }
@@ -123,33 +141,74 @@ namespace PhoneStandIn
                 var type = (EmPackageType)(int)message["type"];
                 if (type == EmPackageType.Enum_File)
                 {
+                    current = (string)message["uuid"];
                     Send(channel, new JObject { ["type"] = (int)EmPackageType.Trans_Confirm, ["status"] = (int)EmTransferAction.CONFIRM, ["uuid"] = message["uuid"], ["filename"] = message["filename"] });
                 }
                 else if (type == EmPackageType.Trans_Confirm && (int)message["status"] == (int)EmTransferAction.CONFIRM)
                 {
                     string uuid = (string)message["uuid"];
-                    new Thread(() => SendToPc(uuid)) { IsBackground = true }.Start();
+                    new Thread(() =>
+                    {
+                        try
+                        {
+                            SendToPc(uuid);
+                        }
+                        catch (IOException)
+                        {
+                            Console.WriteLine("the PC closed the file channel, stopped " + uuid);
+                        }
+                    }) { IsBackground = true }.Start();
+                }
+                else if (type == EmPackageType.Trans_Notice && (int)message["status"] == (int)EmTransferAction.CANCEL)
+                {
+                    string path;
+                    cancelled[(string)message["uuid"]] = true;
+                    offers.TryRemove((string)message["uuid"], out path);
                 }
             }
         }
 
-        /// <summary>Each file: a header frame {uuid, filename, filesize}, then its bytes; kept in the save folder.</summary>
+        /// <summary>
+        /// Each file: a header frame {uuid, filename, filesize}, then its bytes; kept in the save folder.
+        /// A file that the PC's closing of the channel cuts short is not kept.
+        /// </summary>
         private static void FileChannel(Stream channel, IPEndPoint pc)
         {
             byte[] frame;
-            while ((frame = BlueToothClient.ReadFrameBytes(channel)) != null)
+            while ((frame = ReadOrEnd(channel)) != null)
             {
                 var header = JObject.Parse(System.Text.Encoding.UTF8.GetString(frame));
+                current = (string)header["uuid"];
                 string path = Path.Combine(saveFolder, Path.GetFileName((string)header["filename"]));
+                long left = (long)header["filesize"];
                 using (var file = File.Create(path))
                 {
-                    for (long left = (long)header["filesize"]; left > 0; left -= frame.Length)
+                    while (left > 0 && (frame = ReadOrEnd(channel)) != null)
                     {
-                        frame = BlueToothClient.ReadFrameBytes(channel);
                         file.Write(frame, 0, frame.Length);
+                        left -= frame.Length;
                     }
                 }
+                if (left > 0)
+                {
+                    File.Delete(path);
+                    Console.WriteLine("file channel closed, dropped " + path);
+                    return;
+                }
                 Console.WriteLine("saved " + path);
+            }
+        }
+
+        /// <summary>The next frame; null once the PC has closed the channel, gently or not.</summary>
+        private static byte[] ReadOrEnd(Stream channel)
+        {
+            try
+            {
+                return BlueToothClient.ReadFrameBytes(channel);
+            }
+            catch (IOException)
+            {
+                return null;
             }
         }
 
@@ -160,6 +219,7 @@ namespace PhoneStandIn
             {
                 return;
             }
+            current = uuid;
             using (var client = new TcpClient())
             {
                 client.Connect(pcAddress, pcFilePort);
@@ -169,13 +229,13 @@ namespace PhoneStandIn
                 {
                     var buffer = new byte[64 * 1024];
                     int read;
-                    while ((read = file.Read(buffer, 0, buffer.Length)) > 0)
+                    while (!cancelled.ContainsKey(uuid) && (read = file.Read(buffer, 0, buffer.Length)) > 0)
                     {
                         BlueToothClient.WriteFrame(channel, buffer, read);
                     }
                 }
             }
-            Console.WriteLine("sent " + path);
+            Console.WriteLine((cancelled.ContainsKey(uuid) ? "stopped " : "sent ") + path);
         }
 
         private static void Execute(string[] words)
@@ -196,6 +256,10 @@ namespace PhoneStandIn
                     ["action"] = (int)(words[1].Substring(space + 1) == "desk" ? EmTransAction.SaveToDesk : EmTransAction.SaveAndOpen),
                     ["md5"] = path.GetMd5FromFile(),
                 });
+            }
+            else if (words[0] == "cancel")
+            {
+                Send(command, new JObject { ["type"] = (int)EmPackageType.Trans_Notice, ["status"] = (int)EmTransferAction.CANCEL, ["uuid"] = current });
             }
             else if (words[0] == "navbar")
             {

@@ -4,7 +4,9 @@
  * handles them. Connect opens a plain window, kept by a thread of its own, and calls back
  * SCR_CATEGORY_FIRST_FRAME with that window's handle and its size as "width,height"; full screen and
  * quit full screen call back SCR_CATEGORY_FULLSCREEN and SCR_CATEGORY_QUIT_FULLSCREEN; quit closes the
- * window and calls back SCR_CATEGORY_START_SDL_QUIT. Every other command answers 0.
+ * window and calls back SCR_CATEGORY_START_SDL_QUIT from a thread of its own, once scr_do_action has
+ * returned. A window closed by hand (Alt+F4) stands for a lost picture: it is forgotten and answered
+ * with the same quit callback. Every other command answers 0.
  * Build on Windows (x64 Native Tools prompt): cl /LD ScreenMirror.c user32.lib gdi32.lib
  */
 #include <windows.h>
@@ -28,6 +30,20 @@ static void notify(HWND handle, int category, const wchar_t *content)
     }
 }
 
+/* The quit is answered a moment later from a thread of its own: the program's quit branch waits on its
+ * UI thread, which may still be in scr_do_action or moving the phone window. */
+static DWORD WINAPI QuitThread(LPVOID unused)
+{
+    Sleep(200);
+    notify(NULL, SCR_CATEGORY_START_SDL_QUIT, L"");
+    return 0;
+}
+
+static void quit_later(void)
+{
+    CloseHandle(CreateThread(NULL, 0, QuitThread, NULL, 0, NULL));
+}
+
 static LRESULT CALLBACK PhoneProc(HWND hwnd, UINT msg, WPARAM wParam, LPARAM lParam)
 {
     if (msg == WM_DESTROY)
@@ -43,17 +59,23 @@ static DWORD WINAPI PhoneThread(LPVOID unused)
 {
     WNDCLASSW wc = {0};
     MSG msg;
+    HWND mine;
     wc.lpfnWndProc = PhoneProc;
     wc.hInstance = GetModuleHandleW(NULL);
     wc.hbrBackground = (HBRUSH)GetStockObject(GRAY_BRUSH);
     wc.lpszClassName = L"ScreenMirrorPhone";
     RegisterClassW(&wc);
-    phone = CreateWindowExW(WS_EX_TOOLWINDOW, wc.lpszClassName, L"phone", WS_POPUP | WS_VISIBLE, 0, 0, 360, 780, NULL, NULL, wc.hInstance, NULL);
+    phone = mine = CreateWindowExW(WS_EX_TOOLWINDOW, wc.lpszClassName, L"phone", WS_POPUP | WS_VISIBLE, 0, 0, 360, 780, NULL, NULL, wc.hInstance, NULL);
     SetEvent(ready);
     while (GetMessageW(&msg, NULL, 0, 0) > 0)
     {
         TranslateMessage(&msg);
         DispatchMessageW(&msg);
+    }
+    /* Still the library's window: it was closed without a quit command. */
+    if (InterlockedCompareExchangePointer((PVOID *)&phone, NULL, mine) == mine)
+    {
+        quit_later();
     }
     return 0;
 }
@@ -64,11 +86,12 @@ __declspec(dllexport) int __stdcall scr_initalize(fp_scr_callback cb)
     return 1;
 }
 
-/* Callbacks run on the caller's thread, so the window's thread never waits on the program. */
+/* Callbacks but quit run on the caller's thread, so the window's thread never waits on the program. */
 __declspec(dllexport) int __stdcall scr_do_action(HWND handle, int category, const wchar_t *content, BSTR *response)
 {
     RECT rect;
     wchar_t size[32];
+    HWND closing;
     switch (category)
     {
     case CMD_STR_CONNECT:
@@ -90,12 +113,12 @@ __declspec(dllexport) int __stdcall scr_do_action(HWND handle, int category, con
         notify(phone, SCR_CATEGORY_QUIT_FULLSCREEN, L"");
         return 1;
     case CMD_SDL_QUIT:
-        if (phone)
+        closing = InterlockedExchangePointer((PVOID *)&phone, NULL);
+        if (closing)
         {
-            PostMessageW(phone, WM_CLOSE, 0, 0);
-            phone = NULL;
+            PostMessageW(closing, WM_CLOSE, 0, 0);
         }
-        notify(NULL, SCR_CATEGORY_START_SDL_QUIT, L"");
+        quit_later();
         return 1;
     default:
         return 0;
