@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Communication;
 using Communication.BlueTooth;
@@ -201,6 +204,66 @@ namespace Tests
                 }
                 Assert.True(sending.Wait(10000));
                 Assert.Equal(bytes, received.ToArray());
+            }
+        }
+
+        /// <summary>Puts a transfer in the queue as Register does, without its UI list.</summary>
+        private static void Queue(TransferInfo trans)
+        {
+            var queued = (Dictionary<string, TransferInfo>)typeof(TransQueue).GetField("dicNameTrans", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(TransManager.Queue);
+            queued[trans.TransId] = trans;
+        }
+
+        [Fact]
+        public void PhoneCancellingASendClosesItsFileChannelAndTheCommandChannelGoesOn()
+        {
+            using (var phone = new Peer())
+            using (var fileSink = new Peer())
+            {
+                EmUserUIState state;
+                var user = ConnectCommandChannel(phone, out state);
+                user.Equipment.TransFilePort = fileSink.Port;
+                string path = Files.Path("cancelled.bin");
+                File.WriteAllBytes(path, new byte[32 * 1024 * 1024]);
+                var trans = new TransferInfo { TransId = "n1", EndUser = user, TransDir = EmTransDir.PcSend, Package = CommunicationLayer.Instance.CreatePackageFrom(path), TranState = EmTransState.Transmitting };
+                Queue(trans);
+                var sending = WifiWraper.GetInstance().SendFile(trans);
+                fileSink.ReadFrame();
+                var settings = new TaskCompletionSource<bool>();
+                Action<Dictionary<string, string>> onSettings = d => settings.TrySetResult(true);
+                CommunicationLayer.Instance.OnSettingConfigChanged += onSettings;
+                try
+                {
+                    phone.Write(new JObject { ["type"] = (int)EmPackageType.Trans_Notice, ["status"] = (int)EmTransferAction.CANCEL, ["uuid"] = "n1" });
+                    phone.Write(new JObject { ["type"] = (int)EmPackageType.Setting_Config, ["navbar"] = "0" });
+                    Assert.True(settings.Task.Wait(10000));
+                    Assert.Equal(EmTransState.Cancel, trans.TranState);
+                    Assert.True(sending.ContinueWith(t => { }).Wait(10000));
+                }
+                finally
+                {
+                    CommunicationLayer.Instance.OnSettingConfigChanged -= onSettings;
+                }
+            }
+        }
+
+        [Fact]
+        public void CancelledReceiveClosesItsConnectionAndKeepsNoPartOfTheFile()
+        {
+            WifiWraper.GetInstance().StartFileServer();
+            var trans = new TransferInfo { TransId = "r1", TransDir = EmTransDir.PhoneSend, EndUser = new ShareEndUser(), Package = new PacketFile { Name = "part.bin", Size = 300, FileSize = 300 }, SavePath = Files.Path("received"), TransAction = EmTransAction.SaveAndOpen };
+            Queue(trans);
+            using (var phone = new TcpClient("127.0.0.1", WifiWraper.GetInstance().FileServerPort))
+            {
+                var stream = phone.GetStream();
+                BlueToothClient.WriteFrame(stream, new JObject { ["uuid"] = "r1", ["filename"] = "part.bin", ["filesize"] = 300 }.ToString());
+                BlueToothClient.WriteFrame(stream, new byte[100], 100);
+                Assert.True(SpinWait.SpinUntil(() => trans.TranState == EmTransState.Transmitting && File.Exists(trans.SaveAsFileName), 10000));
+                trans.TranState = EmTransState.Cancel;
+                BlueToothClient.WriteFrame(stream, new byte[100], 100);
+                stream.ReadTimeout = 10000;
+                Assert.Equal(0, stream.Read(new byte[1], 0, 1));
+                Assert.True(SpinWait.SpinUntil(() => !File.Exists(trans.SaveAsFileName), 10000));
             }
         }
 

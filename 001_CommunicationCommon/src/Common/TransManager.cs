@@ -110,7 +110,7 @@ namespace Communication.Common
             else if (type == EmPackageType.Trans_Notice)
             {
                 trans.TranState = EmTransState.Cancel;
-                WifiWraper.GetInstance().SendFileNettyCanel(trans).Wait();
+                WifiWraper.GetInstance().SendFileNettyCanel(trans);
                 Queue.UnRegister(trans.TransId);
             }
             return null;

@@ -13,7 +13,8 @@ namespace Communication.Tcp
     /// <summary>
     /// One connection of the file server: a header frame {uuid, filename, filesize}, then that many
     /// bytes in frames, then the next file's header; the files are saved under the transfer's SavePath, and the
-    /// last one opened when the phone asked for SaveAndOpen.
+    /// last one opened when the phone asked for SaveAndOpen. A cancelled transfer's connection is closed, and a
+    /// file that the connection's end cuts short is not kept.
     /// </summary>
     public class FileReceiveHandler : SimpleChannelInboundHandler<IByteBuffer>
     {
@@ -25,6 +26,11 @@ namespace Communication.Tcp
 
         protected override void ChannelRead0(IChannelHandlerContext ctx, IByteBuffer msg)
         {
+            if (trans != null && trans.TranState == EmTransState.Cancel)
+            {
+                ctx.CloseAsync();
+                return;
+            }
             if (file == null)
             {
                 var header = JObject.Parse(msg.ToString(Encoding.UTF8));
@@ -66,7 +72,11 @@ namespace Communication.Tcp
 
         public override void ChannelInactive(IChannelHandlerContext context)
         {
-            file?.Dispose();
+            if (file != null)
+            {
+                file.Dispose();
+                File.Delete(trans.SaveAsFileName);
+            }
             if (trans != null && trans.TranState == EmTransState.Transmitting)
             {
                 _logger.Warn("file channel closed before the end " + trans);

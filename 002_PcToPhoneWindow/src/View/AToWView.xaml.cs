@@ -208,11 +208,11 @@ namespace PcToPhoneWindow.View
             }
         }
 
-        /// <summary>Sends the files to the connected phone as one package and shows the transfer pop-up.</summary>
+        /// <summary>Sends the files to the connected phone as one package and shows the transfer pop-up, tied to that transfer.</summary>
         private void SendFiles(string[] files)
         {
             var manager = AppManager.Instance;
-            if (vm.SelectEndUser == null || files.Length == 0)
+            if (!vm.IsConnect || vm.SelectEndUser == null || files.Length == 0)
             {
                 return;
             }
@@ -223,6 +223,7 @@ namespace PcToPhoneWindow.View
                 manager.messageWindow = new MessageWindow("手机", false);
                 manager.messageWindow.Closed += (s, e) => manager.messageWindow = null;
             }
+            manager.messageWindow.SetCurrentTransferInfo(vm.TransferInfoList.Last());
             manager.messageWindow.Show();
             manager.messageWindow.SendBigData(false);
         }
