@@ -380,6 +380,19 @@ namespace Tests
         }
 
         [Fact]
+        public void UsbTunnelGoesToTheAttachedPhoneNamedBySerialOrByBluetoothAddress()
+        {
+            string log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "adb.log");
+            foreach (var named in new[] { new[] { "C3", "R58M" }, new[] { "emulator-5554", "emulator-5554" } })
+            {
+                File.Delete(log);
+                Assert.True(CommunicationLayer.Instance.InitAdbConnection(named[0]));
+                Assert.Contains($"-s {named[1]} forward tcp:5556 tcp:5556", File.ReadAllLines(log));
+            }
+            Assert.False(CommunicationLayer.Instance.InitAdbConnection("D4"));
+        }
+
+        [Fact]
         public void OnlyAWritableFolderCountsAsAccessed()
         {
             Assert.True(EvritraBusiness.IsDirectoryAccessed(Path.GetTempPath()));

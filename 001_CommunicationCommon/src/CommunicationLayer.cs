@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Configuration;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -304,12 +305,20 @@ namespace Communication
         }
 
         /// <summary>
-        /// Makes the USB tunnel to the phone with this adb serial: the video, command and file ports
-        /// forwarded, and the phone's file port 8991 led back to this PC's file server.
+        /// Makes the USB tunnel to the attached phone that the argument names: the one with that adb
+        /// serial, or else the one whose Bluetooth address is that hex number (as ReadIPAddr gives it).
+        /// The video, command and file ports are forwarded, and the phone's file port 8991 led back to
+        /// this PC's file server. False when no attached phone fits.
         /// </summary>
-        public bool InitAdbConnection(string serial)
+        public bool InitAdbConnection(string phone)
         {
-            adbSerial = serial;
+            var serials = (Adb(null, "devices") ?? string.Empty).Split('\n').Select(l => l.Trim().Split('\t')).Where(f => f.Length == 2 && f[1] == "device").Select(f => f[0]).ToList();
+            adbSerial = serials.Contains(phone) ? phone : serials.FirstOrDefault(s => IsBluetoothAddress(Adb(s, "shell settings get secure bluetooth_address"), phone));
+            if (adbSerial == null)
+            {
+                _logger.Warn($"no attached phone {phone}");
+                return false;
+            }
             var ports = new ShareEndUser().Equipment;
             return RunAdb("forward tcp:5556 tcp:5556")
                 && RunAdb($"forward tcp:{ports.CommandPort} tcp:{ports.CommandPort}")
@@ -328,9 +337,23 @@ namespace Communication
             RunAdb("forward --remove tcp:5556");
         }
 
+        /// <summary>"aa:bb:cc:dd:ee:ff" as adb prints it and the hex number name the same address.</summary>
+        private static bool IsBluetoothAddress(string printed, string hex)
+        {
+            ulong address, named;
+            return printed != null && ulong.TryParse(printed.Trim().Replace(":", ""), NumberStyles.HexNumber, null, out address)
+                && ulong.TryParse(hex, NumberStyles.HexNumber, null, out named) && address == named;
+        }
+
         private bool RunAdb(string args)
         {
-            var info = new ProcessStartInfo(ConfigurationManager.AppSettings["AdbPath"] ?? "adb", $"-s {adbSerial} {args}")
+            return Adb(adbSerial, args) != null;
+        }
+
+        /// <summary>Runs adb, on the phone with this serial when one is given; its output, or null when it fails.</summary>
+        private string Adb(string serial, string args)
+        {
+            var info = new ProcessStartInfo(ConfigurationManager.AppSettings["AdbPath"] ?? "adb", serial == null ? args : $"-s {serial} {args}")
             {
                 UseShellExecute = false,
                 CreateNoWindow = true,
@@ -341,7 +364,7 @@ namespace Communication
                 string output = adb.StandardOutput.ReadToEnd();
                 adb.WaitForExit();
                 _logger.Info($"adb {info.Arguments}: {adb.ExitCode} {output}");
-                return adb.ExitCode == 0;
+                return adb.ExitCode == 0 ? output : null;
             }
         }
     }

@@ -6,7 +6,7 @@ namespace Communication.Model
     public class ShareEndUser
     {
         public ulong ReadIPAddr { get; set; }
-        public string UserName { get; set; }
+        public string UserName { get; set; } = string.Empty;
         /// <summary>The saved ID of the last phone is its Bluetooth name (SaveLastBlueID).</summary>
         public string DeviceId { get { return UserName; } }
         public EmUserUIState UserState { get; set; }

@@ -39,15 +39,23 @@ namespace PcToPhoneWindow.Common
             AppManager.Instance.Connect(new ShareEndUser { UserName = deviceName }, false);
         }
 
-        /// <summary>The serial of the first phone that adb lists as attached, or empty.</summary>
+        /// <summary>The serial of the first phone that adb lists as attached, or empty (also when adb can't be started).</summary>
         public static string GetDeviceName()
         {
             var info = new ProcessStartInfo(ConfigurationManager.AppSettings["AdbPath"] ?? "adb", "devices") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true };
-            using (var adb = Process.Start(info))
+            try
             {
-                string output = adb.StandardOutput.ReadToEnd();
-                adb.WaitForExit();
-                return output.Split('\n').Select(l => l.Trim().Split('\t')).Where(f => f.Length == 2 && f[1] == "device").Select(f => f[0]).FirstOrDefault() ?? string.Empty;
+                using (var adb = Process.Start(info))
+                {
+                    string output = adb.StandardOutput.ReadToEnd();
+                    adb.WaitForExit();
+                    return output.Split('\n').Select(l => l.Trim().Split('\t')).Where(f => f.Length == 2 && f[1] == "device").Select(f => f[0]).FirstOrDefault() ?? string.Empty;
+                }
+            }
+            catch (System.ComponentModel.Win32Exception ex)
+            {
+                _logger.Warn(ex, "adb can't be started");
+                return string.Empty;
             }
         }
     }

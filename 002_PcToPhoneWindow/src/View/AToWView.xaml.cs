@@ -37,6 +37,13 @@ namespace PcToPhoneWindow.View
             CommunicationLayer.Instance.OnDeviceConnectStatusChanged += Comlayer_OnDeviceConnectStatusChanged;
             SourceInitialized += (s, e) => AppManager.Instance.MainViewHandle = new WindowInteropHelper(this).Handle;
             LocationChanged += (s, e) => PlacePhone();
+            phoneArea.SizeChanged += (s, e) =>
+            {
+                if (AppManager.Instance.LayoutMode != EmLayoutMode.FullScreen)
+                {
+                    PlacePhone();
+                }
+            };
             // Closing only hides the window; the program goes on in the tray.
             Closing += (s, e) => { e.Cancel = true; Hide(); };
         }
@@ -96,7 +103,8 @@ namespace PcToPhoneWindow.View
 
         /// <summary>
         /// Makes the phone window owned by this one, top-most or not, and (but in full screen) puts it
-        /// over the phone area.
+        /// over the phone area. While this window is top-most the phone window stays top-most too, as
+        /// Windows would otherwise take top-most from its owner with it.
         /// </summary>
         public void PhoneSetParent(bool topmost = false)
         {
@@ -109,7 +117,7 @@ namespace PcToPhoneWindow.View
             {
                 WndHelper.SetTopMost(vm.PhoneHandle);
             }
-            else
+            else if (!Topmost)
             {
                 WindowsHelper.NoTopmostWindow(vm.PhoneHandle);
             }
