@@ -312,7 +312,7 @@ namespace Communication
         /// </summary>
         public bool InitAdbConnection(string phone)
         {
-            var serials = (Adb(null, "devices") ?? string.Empty).Split('\n').Select(l => l.Trim().Split('\t')).Where(f => f.Length == 2 && f[1] == "device").Select(f => f[0]).ToList();
+            var serials = GetAdbDevices();
             adbSerial = serials.Contains(phone) ? phone : serials.FirstOrDefault(s => IsBluetoothAddress(Adb(s, "shell settings get secure bluetooth_address"), phone));
             if (adbSerial == null)
             {
@@ -324,6 +324,12 @@ namespace Communication
                 && RunAdb($"forward tcp:{ports.CommandPort} tcp:{ports.CommandPort}")
                 && RunAdb($"forward tcp:{ports.TransFilePort} tcp:{ports.TransFilePort}")
                 && RunAdb($"reverse tcp:8991 tcp:{WifiWraper.GetInstance().FileServerPort}");
+        }
+
+        /// <summary>The serials of the phones that adb lists as attached.</summary>
+        public List<string> GetAdbDevices()
+        {
+            return (Adb(null, "devices") ?? string.Empty).Split('\n').Select(l => l.Trim().Split('\t')).Where(f => f.Length == 2 && f[1] == "device").Select(f => f[0]).ToList();
         }
 
         public void RunShellCommand(string cmd)

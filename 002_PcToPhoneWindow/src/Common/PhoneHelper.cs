@@ -1,6 +1,4 @@
 using System;
-using System.Configuration;
-using System.Diagnostics;
 using System.Linq;
 using Communication;
 using Communication.Model;
@@ -42,15 +40,9 @@ namespace PcToPhoneWindow.Common
         /// <summary>The serial of the first phone that adb lists as attached, or empty (also when adb can't be started).</summary>
         public static string GetDeviceName()
         {
-            var info = new ProcessStartInfo(ConfigurationManager.AppSettings["AdbPath"] ?? "adb", "devices") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true };
             try
             {
-                using (var adb = Process.Start(info))
-                {
-                    string output = adb.StandardOutput.ReadToEnd();
-                    adb.WaitForExit();
-                    return output.Split('\n').Select(l => l.Trim().Split('\t')).Where(f => f.Length == 2 && f[1] == "device").Select(f => f[0]).FirstOrDefault() ?? string.Empty;
-                }
+                return CommunicationLayer.Instance.GetAdbDevices().FirstOrDefault() ?? string.Empty;
             }
             catch (System.ComponentModel.Win32Exception ex)
             {
