@@ -154,6 +154,13 @@ namespace Tests
                 Assert.Equal((int)EmPackageType.Trans_Notice, (int)cancel["type"]);
                 Assert.Equal("m.txt", (string)cancel["filename"]);
                 Assert.Equal(EmTransState.Cancel, trans.TranState);
+
+                trans.TranState = EmTransState.Transmitting;
+                context.SendCancelPackage(trans);
+                phone.Read();
+                trans.TranState = EmTransState.Finish;
+                Thread.Sleep(500);
+                Assert.Equal(EmTransState.Finish, trans.TranState);
             }
         }
 
@@ -210,8 +217,8 @@ namespace Tests
         /// <summary>Puts a transfer in the queue as Register does, without its UI list.</summary>
         private static void Queue(TransferInfo trans)
         {
-            var queued = (Dictionary<string, TransferInfo>)typeof(TransQueue).GetField("dicNameTrans", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(TransManager.Queue);
-            queued[trans.TransId] = trans;
+            var queued = (IDictionary<string, TransferInfo>)typeof(TransQueue).GetField("dicNameTrans", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(TransManager.Queue);
+            queued[trans.EndUser.UserName + "$$$" + Path.GetFileName(trans.Package.Name) + trans.TransId] = trans;
         }
 
         [Fact]
@@ -227,6 +234,7 @@ namespace Tests
                 File.WriteAllBytes(path, new byte[32 * 1024 * 1024]);
                 var trans = new TransferInfo { TransId = "n1", EndUser = user, TransDir = EmTransDir.PcSend, Package = CommunicationLayer.Instance.CreatePackageFrom(path), TranState = EmTransState.Transmitting };
                 Queue(trans);
+                Assert.Same(trans, TransManager.Queue.Find("phone", path));
                 var sending = WifiWraper.GetInstance().SendFile(trans);
                 fileSink.ReadFrame();
                 var settings = new TaskCompletionSource<bool>();

@@ -294,9 +294,11 @@ namespace Communication.Common
                     _logger.Info("取消状态发生改变.已经传输完成.");
                 }
             }
-            // This runs on every path, so even a transfer that reached Finish during the delay
-            // ends up marked Cancel.
-            trans.TranState = EmTransState.Cancel;
+            // A transfer that reached Finish during the delay keeps it.
+            if (trans.TranState != EmTransState.Finish)
+            {
+                trans.TranState = EmTransState.Cancel;
+            }
 
             TransManager.Queue.UnRegister(trans.TransId);
         }

@@ -1,5 +1,6 @@
 using Communication.Model;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
@@ -23,7 +24,7 @@ namespace Communication.Common
         /// <summary>
         /// 传输过程中.保存的字典
         /// </summary>
-        Dictionary<string, TransferInfo> dicNameTrans = new Dictionary<string, TransferInfo>();
+        ConcurrentDictionary<string, TransferInfo> dicNameTrans = new ConcurrentDictionary<string, TransferInfo>();
         /// <summary>
         /// 用于界面的显示
         /// </summary>
@@ -82,13 +83,9 @@ namespace Communication.Common
         public TransferInfo Find(string devicename, string filename)
         {
             TransferInfo ret = null;
-            // Register appends TransId to its key, so this exact key only matches an entry whose
-            // TransId is empty.
+            // Register appends TransId to its key, so each entry is matched with its own id.
             string key = devicename + "$$$" + Path.GetFileName(filename);
-            if (this.dicNameTrans.ContainsKey(key))
-            {
-                ret = dicNameTrans[key];
-            }
+            ret = dicNameTrans.FirstOrDefault(t => t.Key == key + t.Value.TransId).Value;
 
             if (ret != null)
             {
@@ -104,7 +101,7 @@ namespace Communication.Common
             string key = remotename + "$$$" + Path.GetFileName(dataname) + trInfo.TransId;
             if (!this.dicNameTrans.ContainsKey(key))
             {
-                this.dicNameTrans.Add(key, trInfo);//基本控制数据
+                this.dicNameTrans.TryAdd(key, trInfo);//基本控制数据
                 _logger.Debug(string.Format("队列增加 << {0}  {1}>>", trInfo, trInfo.Package.Size));
             }
             else
@@ -131,7 +128,7 @@ namespace Communication.Common
             if (pair.Key != null)
             {
                 _logger.Debug(string.Format("队列移除 << {0} >>", pair.Value));
-                dicNameTrans.Remove(pair.Key);
+                dicNameTrans.TryRemove(pair.Key, out _);
             }
         }
 
