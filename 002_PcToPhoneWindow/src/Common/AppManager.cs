@@ -833,7 +833,7 @@ namespace PcToPhoneWindow.Common
             }
             else if (state == EmUserUIState.NoTerminalResponed)
             {
-                if (state == EmUserUIState.BlueTimeoutReject)
+                if (state == EmUserUIState.NoTerminalResponed)
                 {
                     if (Instance.IsReconn)
                     {

@@ -30,6 +30,7 @@ namespace PcToPhoneWindow.View
             timer.Tick -= Timer_Tick;
             timer.Tick += Timer_Tick;
             timer.Start();
+            Closed += (s, e) => timer.Stop();
         }
 
         /// <summary>

@@ -110,6 +110,7 @@ namespace PcToPhoneWindow.View
 
         private void MessageWindow_Closing(object sender, CancelEventArgs e)
         {
+            timer?.Stop();
             if (_CurrentTransferInfo != null)
             {
                 ReleaseEvent(_CurrentTransferInfo);

@@ -123,7 +123,7 @@ namespace PcToPhoneWindow.ViewModel
             set
             {
                 _AToWModeScreenExpand = value;
-                this.RaisePropertyChanged(() => _AToWModeScreenExpand);
+                this.RaisePropertyChanged(() => AToWModeScreenExpand);
             }
         }
         /// <summary>
@@ -1595,6 +1595,7 @@ namespace PcToPhoneWindow.ViewModel
             // 非USB连接时检查网段
             if (SelectEndUser.WifiWay != EmWifiWay.ByUsbLan)
             {
+                diffNetTimer?.Stop();
                 this.diffNetTimer = new DispatcherTimer();
                 diffNetTimer.Interval = TimeSpan.FromSeconds(15);
                 diffNetTimer.Tick -= new EventHandler(DiffNetTimer_Tick);
