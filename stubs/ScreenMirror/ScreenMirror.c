@@ -14,7 +14,7 @@
 
 typedef int(__stdcall *fp_scr_callback)(HWND handle, int category, const wchar_t *content, BSTR response);
 
-/* The values of CmdType and CategoryType in 002_PcToPhoneWindow/src/Common/WraperAPI.cs. */
+/* The values of CmdType and CategoryType in PcToPhoneWindow/Common/WraperAPI.cs. */
 enum { CMD_STR_WINDOW_FULLSCREEN = 7, CMD_STR_WINDOW_QUIT_FULLSCREEN = 8, CMD_STR_CONNECT = 10, CMD_SDL_QUIT = 100 };
 enum { SCR_CATEGORY_FIRST_FRAME = 6, SCR_CATEGORY_FULLSCREEN = 9, SCR_CATEGORY_QUIT_FULLSCREEN = 10, SCR_CATEGORY_START_SDL_QUIT = 100 };
 
