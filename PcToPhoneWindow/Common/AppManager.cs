@@ -946,7 +946,7 @@ namespace PcToPhoneWindow.Common
             }
             // Calls less than 150 ms after the last refresh are dropped, not deferred. The UI then
             // depends on the next call or a kernel notification.
-            if ((DateTime.Now - lastRefreshdt).TotalMilliseconds < 150)
+            if ((DateTime.Now - lastRefreshdt).TotalMilliseconds < timeMilliseconds)
             {
                 Console.WriteLine($"refresh failed TopMostRefresh too frequence {topmost}");
                 return;

@@ -485,8 +485,7 @@ namespace PcToPhoneWindow.ViewModel
             // as the name matched in the list. A missing value gives an empty string.
             _ReconnectionBlueID = RegeditReadHelper.GetCurrentUserRegValue(KeyPath, "AToWLastBlue", "") + "";
             this.timer_resetState = new DispatcherTimer();
-            // Matches TIME_RESET, so a reset happens 10 s after the latest state check.
-            timer_resetState.Interval = TimeSpan.FromSeconds(10);
+            timer_resetState.Interval = TimeSpan.FromSeconds(TIME_RESET);
             timer_resetState.Tick += Timer_resetState_Tick;
             _ShowAToWTips = RegeditReadHelper.GetCurrentUserRegValue(KeyPath, "AToWShowTips", "2019-08-19") + "";
             _AToWLastBlue = RegeditReadHelper.GetCurrentUserRegValue(KeyPath, "AToWLastBlue", "") + "";
@@ -1055,9 +1054,8 @@ namespace PcToPhoneWindow.ViewModel
         {
             if (PhoneHandle == IntPtr.Zero)
                 return;
-            // A command value of 0 is SW_HIDE in Win32, so isHide hides the window after the focus
-            // is dropped and the background captured.
-            int cmdShow = 0;
+            // isHide hides the window after the focus is dropped and the background captured.
+            int cmdShow = WinConstant.SW_HIDE;
             if (isHide)
             {
                 SetInputWinFocus(3);
