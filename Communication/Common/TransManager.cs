@@ -77,7 +77,7 @@ namespace Communication.Common
                     TransId = uuid,
                     EndUser = user,
                     TransDir = EmTransDir.PhoneSend,
-                    Package = job["count"]?.Value<int>() > 1 ? new PacketMultiFile { Name = name, Size = size } : (PackageBase)new PacketFile { Name = name, Size = size, FileSize = size },
+                    Package = job["count"]?.Value<int>() > 1 ? new PacketMultiFile { Name = name, Size = size } : new PacketFile { Name = name, Size = size, FileSize = size },
                     TransGesture = (EmGesture)(job["gesture"]?.Value<int>() ?? 0),
                     TransAction = (EmTransAction)(job["action"]?.Value<int>() ?? 0),
                     PackageMd5 = job["md5"]?.Value<string>(),

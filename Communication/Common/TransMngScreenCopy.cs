@@ -36,7 +36,6 @@ namespace Communication.Common
         {
             _logger.Info(string.Format("I am accept file {0}", trans.Package.Name));
             var pack = trans.Package;
-            long ip = (long)trans.EndUser.ReadIPAddr;
             {
                 string j_msg = new JObject
                 {
@@ -49,7 +48,7 @@ namespace Communication.Common
                 {
                     // X12 prints the address as 12 hex digits, e.g. 0x1A2B3C4D5E6F gives
                     // "1A2B3C4D5E6F".
-                    _logger.Debug(ip.ToString("X12") + " " + j_msg);
+                    _logger.Debug(trans.EndUser.ReadIPAddr.ToString("X12") + " " + j_msg);
                 }
                 // The state is set before the send, so Find("") can already pick this transfer up
                 // as WillTransmit while the confirm is still in flight.
@@ -65,7 +64,6 @@ namespace Communication.Common
         public void SendRejectPackage(TransferInfo trans)
         {
             var pack = trans.Package;
-            long ip = (long)trans.EndUser.ReadIPAddr;
             {
 
                 string j_msg = new JObject
@@ -78,7 +76,7 @@ namespace Communication.Common
                 }.ToString(Newtonsoft.Json.Formatting.None);
                 if (TransManager.IsLogDetail)
                 {
-                    _logger.Debug(ip.ToString("X12") + " " + j_msg);
+                    _logger.Debug(trans.EndUser.ReadIPAddr.ToString("X12") + " " + j_msg);
                 }
 
                 var bendpoint = trans.EndUser;
@@ -120,7 +118,7 @@ namespace Communication.Common
             // transfer apart from one before it started.
             config["breaknet"] = trInfo.TranState == EmTransState.Transmitting;//传输过程中 断网
 
-            return ((JToken)config).ToString(Newtonsoft.Json.Formatting.None);
+            return config.ToString(Newtonsoft.Json.Formatting.None);
         }
 
         public static string Build_Trans_File_MSG(TransferInfo trInfo)
@@ -163,7 +161,7 @@ namespace Communication.Common
                 config["md5"] = fp.InnerFiles.GetMd5FromFiles();
             }
 
-            return ((JToken)config).ToString(Newtonsoft.Json.Formatting.None);
+            return config.ToString(Newtonsoft.Json.Formatting.None);
         }
 
         /// <summary>
@@ -255,7 +253,7 @@ namespace Communication.Common
 
             }
 
-            return ((JToken)j_msg).ToString(Newtonsoft.Json.Formatting.None);
+            return j_msg.ToString(Newtonsoft.Json.Formatting.None);
         }
 
         /// <summary>
@@ -266,11 +264,9 @@ namespace Communication.Common
         {
             string j_msg = Build_Cancel_File_MSG(trans);
 
-            var bendPoint = trans.EndUser;
-            long ip = (long)bendPoint.ReadIPAddr;
             if (TransManager.IsLogDetail)
             {
-                _logger.Debug(string.Format("send cancel {0} + {1}", ip.ToString("X12"), j_msg));
+                _logger.Debug(string.Format("send cancel {0} + {1}", trans.EndUser.ReadIPAddr.ToString("X12"), j_msg));
             }
             // The cancel notice goes to the peer first, before any local state changes, so the
             // peer stops whether or not the local stream is torn down.

@@ -1013,9 +1013,9 @@ namespace PcToPhoneWindow.Common
         {
             // -20 reads the extended window style (GWL_EXSTYLE) of the main view and then of the
             // phone window.
-            int style = (int)WindowsStyleAPI.GetWindowLong(MainViewHandle, (int)(-20));
+            int style = (int)WindowsStyleAPI.GetWindowLong(MainViewHandle, -20);
             _logger.Debug($"view_hand [{MainViewHandle.ToString("X")}] ex stype  {style.ToString("X")}");
-            style = (int)WindowsStyleAPI.GetWindowLong(MainViewModel.PhoneHandle, (int)(-20));
+            style = (int)WindowsStyleAPI.GetWindowLong(MainViewModel.PhoneHandle, -20);
             _logger.Debug($"sdl [{MainViewModel.PhoneHandle.ToString("X")}] ex stype  {style.ToString("X")}");
         }
     }

@@ -407,7 +407,7 @@ namespace PcToPhoneWindow.View
 
                 if (flag)
                 {
-                    DelayWorker.DelayInvoke(spacingTime, new Action(() =>
+                    DelayWorker.DelayInvoke(spacingTime, () =>
                     {
                         _logger.Info("set fullscreen bar parent");
                         IntPtr winInterop = ((HwndSource)HwndSource.FromVisual(FullScreenBar.GetInstance())).Handle;
@@ -423,7 +423,7 @@ namespace PcToPhoneWindow.View
                         {
                             WindowsHelper.BringWindowToTop(aToWVM.PhoneHandle);
                         }
-                    }));
+                    });
                 }
                 else
                 {

@@ -1028,11 +1028,11 @@ namespace PcToPhoneWindow.ViewModel
                         // setFocus 的时候，窗口会提前, 手机先设置了 parent 窗口再 顶掉
                         AppManager.Instance.TopMostRefresh(true);
                         AppManager.Instance.MainView.PhoneSetParent(true);
-                        DelayWorker.DelayInvoke(300, (Action)(() =>
+                        DelayWorker.DelayInvoke(300, () =>
                         {
                             AppManager.Instance.TopMostRefresh(false);
                             AppManager.Instance.MainView.PhoneSetParent(false);
-                        }));
+                        });
                     }
                     else
                     {
@@ -1925,13 +1925,13 @@ namespace PcToPhoneWindow.ViewModel
                             // A zero delay still defers the work, so SelectEndUser is read after
                             // any BreakLink in the current dispatch has cleared it. In that case
                             // the reconnect button stays hidden.
-                            DelayWorker.DelayInvoke(0, (Action)(() => {
+                            DelayWorker.DelayInvoke(0, () => {
                                 _logger.Debug("延迟重试连接sdl2 " + SelectEndUser);
                                 if (SelectEndUser != null)
                                 {
                                     LoginVM.Reconnection = true;
                                 }
-                            }));
+                            });
                         }
                         SetInputWinFocus(3);
                         break;
@@ -1951,7 +1951,7 @@ namespace PcToPhoneWindow.ViewModel
                         // The bar and keep-awake are applied after one second, presumably once the
                         // native full-screen switch has settled; top-most is re-applied to the
                         // phone window itself.
-                        DelayWorker.DelayInvoke(1000, (Action)(() =>
+                        DelayWorker.DelayInvoke(1000, () =>
                         {
                             FullScreenBar.GetInstance()._ShowBar();
                             AppManager.Instance.KeepScreen(true);
@@ -1959,7 +1959,7 @@ namespace PcToPhoneWindow.ViewModel
                             {
                                 WndHelper.SetTopMost(AppManager.Instance.MainViewModel.PhoneHandle);
                             }
-                        }));
+                        });
 
                         break;
 
@@ -2052,10 +2052,10 @@ namespace PcToPhoneWindow.ViewModel
             }
             else
             {
-                Application.Current.Dispatcher.Invoke((Action)(() =>
+                Application.Current.Dispatcher.Invoke(() =>
                 {
                     AppManager.Instance.MainView.Do_Drag_Enter(files);
-                }));
+                });
                 return 1;
             }
         }
@@ -2078,10 +2078,10 @@ namespace PcToPhoneWindow.ViewModel
                 files = content.Split(@"|".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
             }
             // Invoke blocks the native caller until the view has taken the files.
-            Application.Current.Dispatcher.Invoke((Action)(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 AppManager.Instance.MainView.Do_Drop_Data(files);
-            }));
+            });
             return 1;
         }
 
@@ -2094,10 +2094,10 @@ namespace PcToPhoneWindow.ViewModel
         }
         int CB_Drag_Leave(string content)
         {
-            Application.Current.Dispatcher.Invoke((Action)(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 AppManager.Instance.MainView.Do_Drag_Leave();
-            }));
+            });
             return 1;
         }
     }
