@@ -54,8 +54,7 @@ namespace Communication.Common
                 // as WillTransmit while the confirm is still in flight.
                 trans.TranState = EmTransState.WillTransmit;
 
-                var bendpoint = trans.EndUser;
-                var ret = WifiWraper.GetInstance().CommandChnlSendMsg(bendpoint, j_msg);
+                WifiWraper.GetInstance().CommandChnlSendMsg(trans.EndUser, j_msg);
             }
         }
 
@@ -79,13 +78,11 @@ namespace Communication.Common
                     _logger.Debug(trans.EndUser.ReadIPAddr.ToString("X12") + " " + j_msg);
                 }
 
-                var bendpoint = trans.EndUser;
-
                 // The transfer leaves the queue dictionary before the reject goes out, so a late
                 // reply for this id is no longer found by Find; the UI list still keeps the entry.
                 TransManager.Queue.UnRegister(trans.TransId);
 
-                var ret = WifiWraper.GetInstance().CommandChnlSendMsg(bendpoint, j_msg);
+                WifiWraper.GetInstance().CommandChnlSendMsg(trans.EndUser, j_msg);
 
 
             }
@@ -303,11 +300,7 @@ namespace Communication.Common
         {
             string j_msg = Build_Trans_File_MSG(trInfo);
 
-            string fileName = trInfo.Package.Name;
             ///发送数据
-            var bendpoint = trInfo.EndUser;
-
-            string remoteName = trInfo.EndUser.UserName;
             if (TransManager.IsLogDetail)
             {
                 _logger.Debug(
@@ -316,7 +309,7 @@ namespace Communication.Common
                     trInfo.EndUser.ReadIPAddr.ToString("X12"),
                     trInfo.TransDir, j_msg));
             }
-            WifiWraper.GetInstance().CommandChnlSendMsg(bendpoint, j_msg);
+            WifiWraper.GetInstance().CommandChnlSendMsg(trInfo.EndUser, j_msg);
 
         }
 
@@ -405,7 +398,7 @@ namespace Communication.Common
             else if (state == EmBlueStateType.ACCEPTED)
             {
 
-                CommunicationLayer.VBR = job.ContainsKey("vbr") && job["vbr"].Value<bool>() ? true : false;
+                CommunicationLayer.VBR = job.ContainsKey("vbr") && job["vbr"].Value<bool>();
 
                 _logger.Info(string.Format("对方接受了连接 {0}, vbr:{1}", bendpoint.ConntionState, CommunicationLayer.VBR));
 

@@ -44,14 +44,12 @@ namespace Communication.Common
         /// </summary>
         public int TransDirCount(EmTransDir etd = EmTransDir.PcSend)
         {
-            int num = 0;
             if (dicNameTrans == null)
             {
-                return num;
+                return 0;
             }
 
-            num = dicNameTrans.Where(s => s.Value.TransDir == etd).Count();
-            return num;
+            return dicNameTrans.Where(s => s.Value.TransDir == etd).Count();
         }
 
         public TransferInfo Find(string guid)
@@ -82,10 +80,9 @@ namespace Communication.Common
 
         public TransferInfo Find(string devicename, string filename)
         {
-            TransferInfo ret = null;
             // Register appends TransId to its key, so each entry is matched with its own id.
             string key = devicename + "$$$" + Path.GetFileName(filename);
-            ret = dicNameTrans.FirstOrDefault(t => t.Key == key + t.Value.TransId).Value;
+            TransferInfo ret = dicNameTrans.FirstOrDefault(t => t.Key == key + t.Value.TransId).Value;
 
             if (ret != null)
             {

@@ -398,7 +398,7 @@ namespace PcToPhoneWindow.Common
                 _logger.Info($"key = navbar; value = {obj["navbar"]})");
                 // Only "1" turns the touch buttons on. Any other value turns them off, and a
                 // missing key leaves them unchanged.
-                MainViewModel.ShowTouchButton = (obj["navbar"] == "1") ? true : false;
+                MainViewModel.ShowTouchButton = obj["navbar"] == "1";
             }
         }
 
@@ -494,8 +494,7 @@ namespace PcToPhoneWindow.Common
         }
         internal ObservableCollection<ShareEndUser> GetDeviceList()
         {
-            ObservableCollection<ShareEndUser> listForView = comlayer.GetDeviceList();
-            return listForView;
+            return comlayer.GetDeviceList();
         }
         public bool IsReconn = false;
         /// <summary>

@@ -303,9 +303,8 @@ namespace PcToPhoneWindow.View
                 Storyboard.SetTarget(doubleAnimationUsingKeyFrames, bar);
                 Storyboard_Show.Children.Add(doubleAnimationUsingKeyFrames);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                var e = ex.Data;
             }
         }
 
@@ -346,9 +345,8 @@ namespace PcToPhoneWindow.View
                 Storyboard.SetTarget(doubleAnimationUsingKeyFrames, bar);
                 Storyboard_Hide.Children.Add(doubleAnimationUsingKeyFrames);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                var e = ex.Data;
             }
         }
 

@@ -200,18 +200,16 @@ namespace PcToPhoneWindow.View
 
         private int GetTransCountSingleDirection()
         {
-            int countPhone = 0;
-            int countPC = 0;
             // Direction labels are swapped on purpose: PhoneSend transfers go to the PC and PcSend
             // transfers go to the phone. Only InIt and Transmitting states count as pending.
-            countPC = AppManager.Instance.MainViewModel.TransferInfoList.Count(s =>
+            int countPC = AppManager.Instance.MainViewModel.TransferInfoList.Count(s =>
             s.TransDir == EmTransDir.PhoneSend && (s.TranState == EmTransState.Transmitting || s.TranState == EmTransState.InIt)
             ); 
-            countPhone = AppManager.Instance.MainViewModel.TransferInfoList.Count(s => 
+            int countPhone = AppManager.Instance.MainViewModel.TransferInfoList.Count(s => 
             s.TransDir == EmTransDir.PcSend && (s.TranState == EmTransState.Transmitting || s.TranState == EmTransState.InIt)
             ); 
 
-            string message = "";
+            string message;
             var allCount = countPhone + countPC;
 
             if (countPhone != 0 && countPC!= 0)

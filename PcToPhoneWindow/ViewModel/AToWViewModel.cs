@@ -797,9 +797,8 @@ namespace PcToPhoneWindow.ViewModel
         /// </summary>
         internal int RefreshTransFileCount()
         {
-            var count = AppManager.Instance.MainViewModel.TransferInfoList
+            return AppManager.Instance.MainViewModel.TransferInfoList
                  .Count(s => s.TranState == EmTransState.Transmitting || s.TranState == EmTransState.InIt);
-            return count;
         }
         private void MenuClick()
         {
@@ -936,22 +935,20 @@ namespace PcToPhoneWindow.ViewModel
         /// <param name="getBackground"></param>
         private void HideSDLWin(bool getBackground = false)
         {
-            int cmdShow = WinConstant.SW_HIDE;
             if (PhoneHandle == IntPtr.Zero)
                 return;
             if (getBackground)
                 GetPhoneBackground();
             SetInputWinFocus(3);
-            WraperAPI.ShowWindow(PhoneHandle, cmdShow);
+            WraperAPI.ShowWindow(PhoneHandle, WinConstant.SW_HIDE);
         }
 
         private void ShowSDLWin()
         {
-            int cmdShow = WinConstant.SW_SHOW;
             if (PhoneHandle == IntPtr.Zero)
                 return;
             SetInputWinFocus(2);
-            WraperAPI.ShowWindow(PhoneHandle, cmdShow);
+            WraperAPI.ShowWindow(PhoneHandle, WinConstant.SW_SHOW);
         }
 
         /// <summary>
@@ -1522,7 +1519,7 @@ namespace PcToPhoneWindow.ViewModel
             }
             catch (Exception)
             {
-            };
+            }
             WifiWraper.GetInstance().SetConnectByUsb(succ);
 
             CodecHelper.Instance.CheckIsReady();
