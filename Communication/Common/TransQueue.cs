@@ -59,16 +59,16 @@ namespace Communication.Common
             if (guid == "" || guid == "---")
             {
                 //先找正在传输的文件
-                var trfii = dicNameTrans.Values.FirstOrDefault(t => t.TranState == EmTransState.Transmitting);
-                if (trfii == null)
+                var trans = dicNameTrans.Values.FirstOrDefault(t => t.TranState == EmTransState.Transmitting);
+                if (trans == null)
                 {
                     //再找准备传输的文件
-                    trfii = dicNameTrans.Values.FirstOrDefault(t => t.TranState == EmTransState.WillTransmit);
+                    trans = dicNameTrans.Values.FirstOrDefault(t => t.TranState == EmTransState.WillTransmit);
                 }
 
-                if (trfii != null)
+                if (trans != null)
                 {
-                    return trfii;
+                    return trans;
                 }
             }
 

@@ -57,7 +57,7 @@ namespace PcToPhoneWindow.Common
         /// MinValue lets the first TopMostRefresh pass the 150 ms throttle.
         /// </summary>
         DateTime lastRefreshdt = DateTime.MinValue;
-        private const int timeMilliseconds = 150;
+        private const int topMostRefreshMilliseconds = 150;
         private AppManager() { }
 
         private static AppManager _instance;
@@ -390,15 +390,15 @@ namespace PcToPhoneWindow.Common
             WifiWraper.GetInstance().IsConnectByUsb();
         }
 
-        void Comlayer_OnSettingConfigChanged(Dictionary<string, string> obj)
+        void Comlayer_OnSettingConfigChanged(Dictionary<string, string> settings)
         {
             _logger.Info("三大金刚等消息");
-            if (obj.ContainsKey("navbar"))
+            if (settings.ContainsKey("navbar"))
             {
-                _logger.Info($"key = navbar; value = {obj["navbar"]})");
+                _logger.Info($"key = navbar; value = {settings["navbar"]})");
                 // Only "1" turns the touch buttons on. Any other value turns them off, and a
                 // missing key leaves them unchanged.
-                MainViewModel.ShowTouchButton = obj["navbar"] == "1";
+                MainViewModel.ShowTouchButton = settings["navbar"] == "1";
             }
         }
 
@@ -706,21 +706,21 @@ namespace PcToPhoneWindow.Common
             messageWindow = null;
         }
 
-        void Comlayer_OnFileTransferStatusChanged(TransferInfo obj)
+        void Comlayer_OnFileTransferStatusChanged(TransferInfo trInfo)
         {
         }
 
 
-        void Comlayer_OnDeviceListChanged(ShareEndUser arg1, bool arg2)
+        void Comlayer_OnDeviceListChanged(ShareEndUser user, bool isadd)
         {
             // A device whose name matches the last Bluetooth connection is marked LastBlueConnect.
-            if (arg1.UserName.Equals(MainViewModel.AToWLastBlue))
+            if (user.UserName.Equals(MainViewModel.AToWLastBlue))
             {
-                arg1.UserState = EmUserUIState.LastBlueConnect;
+                user.UserState = EmUserUIState.LastBlueConnect;
                 _logger.Info($"—————————LastBlueConnect—————————");
             }
-            arg1.IsVisibaly = MainViewModel.BlueListVisibaly;
-            MainViewModel.OnDeviceListChanged(arg1, arg2);
+            user.IsVisibaly = MainViewModel.BlueListVisibaly;
+            MainViewModel.OnDeviceListChanged(user, isadd);
             // The tips window is shown only before the main view exists, at most once a day,
             // compared as a yyyy-MM-dd string. aToWTips stays set afterwards, so this process
             // shows it at most once.
@@ -741,22 +741,22 @@ namespace PcToPhoneWindow.Common
             }
         }
         AToWTips aToWTips;
-        void Comlayer_OnDeviceListChangedDemo(ShareEndUser arg1, bool arg2)
+        void Comlayer_OnDeviceListChangedDemo(ShareEndUser user, bool isadd)
         {
-            if (MainViewModel.TestStatus.ShowTestBlueList && Instance.MainViewModel.TestStatus.TestBlue.Contains(arg1.UserName))
+            if (MainViewModel.TestStatus.ShowTestBlueList && Instance.MainViewModel.TestStatus.TestBlue.Contains(user.UserName))
             {
-                arg1.UserState = EmUserUIState.TestBlue;
+                user.UserState = EmUserUIState.TestBlue;
                 _logger.Info($"—————————测试状态蓝牙—————————");
             }
             // This check runs after the test mark, so a name in both lists ends as
             // LastBlueConnect.
-            if (arg1.UserName.Equals(MainViewModel.AToWLastBlue))
+            if (user.UserName.Equals(MainViewModel.AToWLastBlue))
             {
-                arg1.UserState = EmUserUIState.LastBlueConnect;
+                user.UserState = EmUserUIState.LastBlueConnect;
                 _logger.Info($"—————————LastBlueConnect—————————");
             }
-            arg1.IsVisibaly = MainViewModel.BlueListVisibaly;
-            MainViewModel.OnDeviceListChanged(arg1, arg2);
+            user.IsVisibaly = MainViewModel.BlueListVisibaly;
+            MainViewModel.OnDeviceListChanged(user, isadd);
             if (MainView == null && aToWTips == null)
             {
                 if (MainViewModel.SettingVM.AToWIsShowTips)
@@ -945,7 +945,7 @@ namespace PcToPhoneWindow.Common
             }
             // Calls less than 150 ms after the last refresh are dropped, not deferred. The UI then
             // depends on the next call or a kernel notification.
-            if ((DateTime.Now - lastRefreshdt).TotalMilliseconds < timeMilliseconds)
+            if ((DateTime.Now - lastRefreshdt).TotalMilliseconds < topMostRefreshMilliseconds)
             {
                 Console.WriteLine($"refresh failed TopMostRefresh too frequence {topmost}");
                 return;

@@ -263,14 +263,14 @@ namespace PcToPhoneWindow.View
         }
         /// <summary>
         /// The bar is made BottomFrame + 50 high and pushed the same amount below the window by its
-        /// margin. The show animation moves it up by that amount: for BottomFrame 30, num is 80 and
+        /// margin. The show animation moves it up by that amount: for BottomFrame 30, barHeight is 80 and
         /// Y goes 0 to -80 over 0.5 s.
         /// </summary>
         private void InitShowStoryboard()
         {
             bar.Height = aToWVM.ViewSettings.BottomFrame + 50;
-            double num = aToWVM.ViewSettings.BottomFrame + 50;
-            bar.Margin = new Thickness(0, -num, 0, -num);
+            double barHeight = aToWVM.ViewSettings.BottomFrame + 50;
+            bar.Margin = new Thickness(0, -barHeight, 0, -barHeight);
             try
             {
                 ObjectAnimationUsingKeyFrames objectAnimationUsingKeyFrames = new ObjectAnimationUsingKeyFrames();
@@ -295,7 +295,7 @@ namespace PcToPhoneWindow.View
                 DoubleAnimationUsingKeyFrames doubleAnimationUsingKeyFrames = new DoubleAnimationUsingKeyFrames();
                 SplineDoubleKeyFrame splineDoubleKeyFrame = new SplineDoubleKeyFrame(0, TimeSpan.FromSeconds(0));
                 doubleAnimationUsingKeyFrames.KeyFrames.Add(splineDoubleKeyFrame);
-                splineDoubleKeyFrame = new SplineDoubleKeyFrame(-num, TimeSpan.FromSeconds(0.5), new KeySpline(0, 0, 1, 1));
+                splineDoubleKeyFrame = new SplineDoubleKeyFrame(-barHeight, TimeSpan.FromSeconds(0.5), new KeySpline(0, 0, 1, 1));
                 doubleAnimationUsingKeyFrames.KeyFrames.Add(splineDoubleKeyFrame);
                 // Index 3 refers to the TranslateTransform declared fourth in the bar's
                 // TransformGroup in the XAML; reordering that group breaks both storyboards.
@@ -309,12 +309,12 @@ namespace PcToPhoneWindow.View
         }
 
         /// <summary>
-        /// Mirror of the show storyboard: Y goes from -num back to 0 and the bar turns Hidden at
+        /// Mirror of the show storyboard: Y goes from -barHeight back to 0 and the bar turns Hidden at
         /// 300 ms, before the 0.5 s slide finishes.
         /// </summary>
         private void InitHideStoryboard()
         {
-            double num = aToWVM.ViewSettings.BottomFrame + 50;
+            double barHeight = aToWVM.ViewSettings.BottomFrame + 50;
             try
             {
                 ObjectAnimationUsingKeyFrames objectAnimationUsingKeyFrames = new ObjectAnimationUsingKeyFrames();
@@ -337,7 +337,7 @@ namespace PcToPhoneWindow.View
                 Storyboard_Hide.Children.Add(objectAnimationUsingKeyFrames);
 
                 DoubleAnimationUsingKeyFrames doubleAnimationUsingKeyFrames = new DoubleAnimationUsingKeyFrames();
-                SplineDoubleKeyFrame splineDoubleKeyFrame = new SplineDoubleKeyFrame(-num, TimeSpan.FromSeconds(0));
+                SplineDoubleKeyFrame splineDoubleKeyFrame = new SplineDoubleKeyFrame(-barHeight, TimeSpan.FromSeconds(0));
                 doubleAnimationUsingKeyFrames.KeyFrames.Add(splineDoubleKeyFrame);
                 splineDoubleKeyFrame = new SplineDoubleKeyFrame(0, TimeSpan.FromSeconds(0.5), new KeySpline(0, 0, 1, 1));
                 doubleAnimationUsingKeyFrames.KeyFrames.Add(splineDoubleKeyFrame);

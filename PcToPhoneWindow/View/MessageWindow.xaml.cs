@@ -22,7 +22,7 @@ namespace PcToPhoneWindow.View
         /// Counts consecutive one-second ticks with nothing in transfer; reset whenever a transfer
         /// is seen, and the window closes after ten idle ticks.
         /// </summary>
-        int index;
+        int idleTicks;
 
         #region 进度信息
         public static readonly DependencyProperty OpenFileProperty =
@@ -239,13 +239,13 @@ namespace PcToPhoneWindow.View
             if (count > 0)
             {
                 AppManager.Instance.MainViewModel.ShowRedDot = true;
-                index = 0;
+                idleTicks = 0;
             }
             else if(count == 0)
             {
                 AppManager.Instance.MainViewModel.ShowRedDot = false;
-                index++;
-                if (index > 9)
+                idleTicks++;
+                if (idleTicks > 9)
                 {
                     _logger.Info("弹窗搜索不到文件发送中和未发送的文件，直接关闭窗口和timer");
                     timer?.Stop();

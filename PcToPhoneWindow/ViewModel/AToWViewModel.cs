@@ -539,7 +539,7 @@ namespace PcToPhoneWindow.ViewModel
             if (SelectEndUser == null)
             {
                 _logger.Info("重置状态");
-                int s = 0;
+                int lastBlueIndex = 0;
                 foreach (var item in LoginVM.ShareEndUsers)
                 {
                     if (item.UserName == _AToWLastBlue)
@@ -548,7 +548,7 @@ namespace PcToPhoneWindow.ViewModel
                         {
                             item.UserState = EmUserUIState.HaveConn;
                         }
-                        s = LoginVM.ShareEndUsers.IndexOf(item);
+                        lastBlueIndex = LoginVM.ShareEndUsers.IndexOf(item);
                     }
                     else if (item.UserState == EmUserUIState.connection
                         || item.UserState == EmUserUIState.HaveFail
@@ -562,10 +562,10 @@ namespace PcToPhoneWindow.ViewModel
                     }
                 }
                 // Index 0 is already first, so only a larger index needs moving. If the last
-                // device is absent, s stays 0 and nothing moves.
-                if (s > 0)
+                // device is absent, lastBlueIndex stays 0 and nothing moves.
+                if (lastBlueIndex > 0)
                 {
-                    LoginVM.ShareEndUsers.Move(s, 0);
+                    LoginVM.ShareEndUsers.Move(lastBlueIndex, 0);
                 }
             }
         }
@@ -579,15 +579,15 @@ namespace PcToPhoneWindow.ViewModel
             timer_resetState.Stop();
             timer_resetState.Start();
         }
-        int timer = 0;
+        int connectSeconds = 0;
         /// <summary>
         /// Ticks once per second while connecting. At 60 ticks the attempt is dropped. Every 15
         /// ticks (15, 30, 45) the waiting animation restarts.
         /// </summary>
         private void Timer_out_Tick(object sender, EventArgs e)
         {
-            timer++;
-            if (timer >= 60)
+            connectSeconds++;
+            if (connectSeconds >= 60)
             {
                 // Stays at or above 60 until the timer is stopped. The stop happens at the start
                 // of BreakLink, so in practice the break is queued only once per tick.
@@ -598,9 +598,9 @@ namespace PcToPhoneWindow.ViewModel
                     this.BreakLink(false);
                 }));
             }
-            else if (timer % 15 == 0)
+            else if (connectSeconds % 15 == 0)
             {
-                _logger.Info($"connect {timer} s , do animation again");
+                _logger.Info($"connect {connectSeconds} s , do animation again");
                 this.LoginVM.DoAnimationAgain(true);
             }
         }
@@ -1496,8 +1496,8 @@ namespace PcToPhoneWindow.ViewModel
             {
                 Task.Run(() =>
                 {
-                    bool f = CodecHelper.Instance.SynDownloadAndRegistDll();
-                    _logger.Info($"InitCodec download {f}");
+                    bool downloaded = CodecHelper.Instance.SynDownloadAndRegistDll();
+                    _logger.Info($"InitCodec download {downloaded}");
                 });
             }
         }
@@ -1569,7 +1569,7 @@ namespace PcToPhoneWindow.ViewModel
             if (shareEndUser == null)
                 return;
 
-            this.timer = 0;
+            this.connectSeconds = 0;
             this.timer_out.Start();
             SelectEndUser = shareEndUser;
             MoveFirstOrder(SelectEndUser);
@@ -1732,7 +1732,7 @@ namespace PcToPhoneWindow.ViewModel
             _logger.Info("RESET正在计时的超时time");
             timer_out.Stop();
             timer_out.Start();
-            timer = 0;
+            connectSeconds = 0;
         }
 
         /// <summary>
